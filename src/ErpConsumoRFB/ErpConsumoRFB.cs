@@ -18,6 +18,15 @@ namespace ErpConsumoRFB
         }
     }
 
+    /// <summary>
+    /// Campos do cabeçalho SOAP nfeCabecMsg; cada serviço o declara no seu namespace.
+    /// </summary>
+    public abstract class CabecalhoSefaz : SoapHeader
+    {
+        public string cUF;
+        public string versaoDados;
+    }
+
     [WebServiceBinding(Name = "NfeStatusServicoSoap12", Namespace = NfeStatusServico.Ns)]
     public class NfeStatusServico : ClienteSefaz
     {
@@ -34,10 +43,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -57,10 +64,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -80,10 +85,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -103,10 +106,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -126,10 +127,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -149,10 +148,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -172,10 +169,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -195,10 +190,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
@@ -218,10 +211,8 @@ namespace ErpConsumoRFB
         }
 
         [XmlRoot(Namespace = Ns)]
-        public class nfeCabecMsg : SoapHeader
+        public class nfeCabecMsg : CabecalhoSefaz
         {
-            public string cUF;
-            public string versaoDados;
         }
     }
 
