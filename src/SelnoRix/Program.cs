@@ -102,7 +102,7 @@ namespace SelnoRix
                 {
                     NameValueCollection loValues = new NameValueCollection();
                     loValues.Add("stack", this.ZipStackTrace(sb.ToString()));
-                    var loResult = webMessage.UploadValues("http://www.signsupport.example/receive_cliente_exception.aspx", "POST", loValues);
+                    var loResult = webMessage.UploadValues(System.Configuration.ConfigurationManager.AppSettings["UrlSuporte"], "POST", loValues);
                     Ret = true;
                 }
             }

@@ -626,9 +626,9 @@ namespace TellaRen
 					var Ws = new ErpConsumoRFB.NFeDistribuicaoDFe();
 					
 					if (Ambiente == 1)
-						Ws.Url = "https://www1.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx";
+						Ws.Url = System.Configuration.ConfigurationManager.AppSettings["UrlDistribuicaoDFeProducao"];
 					else
-						Ws.Url = "https://hom.nfe.fazenda.gov.br/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx";
+						Ws.Url = System.Configuration.ConfigurationManager.AppSettings["UrlDistribuicaoDFeHomologacao"];
 					
 					Ws.ClientCertificates.Add(x509);
 					
