@@ -1,6 +1,8 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text;
 using SefazStub;
 using Xunit;
@@ -18,14 +20,19 @@ namespace AcessoNFeSignApp.Tests
         public const string CNPJ = "12345678000195";
         public const string UrlSefaz = "http://localhost:18095/ws";
 
-        public static readonly Sefaz Sefaz = IniciarSefaz();
+        public static readonly Sefaz Sefaz = new Sefaz();
         static int UltimaNota = (int)(DateTime.Now.Ticks % 100000) * 1000;
 
-        static Sefaz IniciarSefaz()
+        static Apoio()
         {
-            var sefaz = new Sefaz();
-            sefaz.Iniciar("http://localhost:18095/");
-            return sefaz;
+            // Sob o Mono, fora do domínio padrão (o dos testes), o primeiro cliente SOAP faz o System.Web
+            // trocar o sistema de configuração por um que não lê o .config dos testes: o original é reposto.
+            var campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var original = campo.GetValue(null);
+            new ErpConsumoRFB.NfeStatusServico();
+            campo.SetValue(null, original);
+
+            Sefaz.Iniciar("http://localhost:18095/");
         }
 
         public static string Raiz()
@@ -47,6 +54,11 @@ namespace AcessoNFeSignApp.Tests
                 "<emit><CNPJ>" + CNPJ + "</CNPJ><xNome>EMPRESA TESTE LTDA</xNome></emit>" +
                 "<dest><CNPJ>" + CNPJDestinatario + "</CNPJ><xNome>CLIENTE TESTE</xNome></dest>" +
                 "<total><ICMSTot><vNF>150.00</vNF></ICMSTot></total></infNFe></NFe>";
+        }
+
+        public static string NovoCNPJ()
+        {
+            return (++UltimaNota).ToString("D14");
         }
 
         public static string EnviNFe(string NFe)
