@@ -16,11 +16,11 @@ namespace AcessoNFeSignApp.Tests
         [Fact]
         public void AssinarNFe_AssinaComOCertificadoA3_EEntradaInvalidaDaVazio()
         {
-            var assinada = Controller.AssinarNFe(Apoio.Zip(Apoio.NFe("98765432000198")), Apoio.Subject);
+            var assinada = Assinar(Apoio.NFe("98765432000198"));
 
             var doc = new XmlDocument();
             doc.PreserveWhitespace = true;
-            doc.LoadXml(Apoio.Unzip(assinada));
+            doc.LoadXml(assinada);
             var signedXml = new SignedXml(doc);
             signedXml.LoadXml((XmlElement)doc.GetElementsByTagName("Signature")[0]);
             var certificado = new X509Certificate2(Path.Combine(Apoio.Raiz(), "stubs", "certificado", "empresa.cer"));
@@ -29,24 +29,24 @@ namespace AcessoNFeSignApp.Tests
             Assert.Equal(string.Empty, Controller.AssinarNFe("<NFe>sem compactar</NFe>", Apoio.Subject));
         }
 
-        /// <summary>
-        /// Assina, envia e consulta o recibo; devolve a NF-e assinada e o resultado da consulta.
-        /// </summary>
-        string Autorizar(string NFe, out PrivalioController.ConsultaReciboNFe Consulta)
+        string Assinar(string NFe)
         {
-            var assinada = Apoio.Unzip(Controller.AssinarNFe(Apoio.Zip(NFe), Apoio.Subject));
-            var envio = Controller.EnviarNFe(Apoio.EnviNFe(assinada), Apoio.UrlSefaz, Apoio.Subject);
+            return Apoio.Unzip(Controller.AssinarNFe(Apoio.Zip(NFe), Apoio.Subject));
+        }
+
+        PrivalioController.ConsultaReciboNFe EnviarEConsultar(string NFe)
+        {
+            var envio = Controller.EnviarNFe(Apoio.EnviNFe(NFe), Apoio.UrlSefaz, Apoio.Subject);
             Assert.Equal(103, envio.Status);
-            Consulta = Controller.ConsultarReciboNFe(2, envio.UF, envio.Recibo, Apoio.UrlSefaz, Apoio.Subject);
-            return assinada;
+            Assert.True(DateTime.Now - envio.Data < TimeSpan.FromMinutes(1));
+            return Controller.ConsultarReciboNFe(2, envio.UF, envio.Recibo, Apoio.UrlSefaz, Apoio.Subject);
         }
 
         string Autorizar(string CNPJDestinatario)
         {
-            PrivalioController.ConsultaReciboNFe consulta;
-            var chave = Apoio.Chave(Autorizar(Apoio.NFe(CNPJDestinatario), out consulta));
-            Assert.Equal(100, consulta.Status);
-            return chave;
+            var nfe = Apoio.NFe(CNPJDestinatario);
+            Assert.Equal(100, EnviarEConsultar(Assinar(nfe)).Status);
+            return Apoio.Chave(nfe);
         }
 
         [Theory]
@@ -69,21 +69,12 @@ namespace AcessoNFeSignApp.Tests
         [Fact]
         public void EnviarNFe_ReciboEConsulta_AutorizaAAssinadaERejeitaASemAssinatura()
         {
-            var envio = Controller.EnviarNFe(Apoio.EnviNFe(Apoio.Unzip(Controller.AssinarNFe(Apoio.Zip(Apoio.NFe("98765432000198")), Apoio.Subject))), Apoio.UrlSefaz, Apoio.Subject);
-            Assert.Equal(103, envio.Status);
-            Assert.NotEqual(string.Empty, envio.Recibo);
-            Assert.True(DateTime.Now - envio.Data < TimeSpan.FromMinutes(1));
-
-            var consulta = Controller.ConsultarReciboNFe(2, 29, envio.Recibo, Apoio.UrlSefaz, Apoio.Subject);
+            var consulta = EnviarEConsultar(Assinar(Apoio.NFe("98765432000198")));
             Assert.Equal(100, consulta.Status);
             Assert.NotEqual(string.Empty, consulta.Protocolo);
 
-            PrivalioController.ConsultaReciboNFe semAssinatura;
-            Autorizar(Apoio.NFe("98765432000198", "41"), out consulta);
-            Assert.Equal(100, consulta.Status);
-            var envioSemAssinatura = Controller.EnviarNFe(Apoio.EnviNFe(Apoio.NFe("98765432000198")), Apoio.UrlSefaz, Apoio.Subject);
-            semAssinatura = Controller.ConsultarReciboNFe(2, 29, envioSemAssinatura.Recibo, Apoio.UrlSefaz, Apoio.Subject);
-            Assert.Equal(297, semAssinatura.Status);
+            Assert.Equal(100, EnviarEConsultar(Assinar(Apoio.NFe("98765432000198", "41"))).Status);
+            Assert.Equal(297, EnviarEConsultar(Apoio.NFe("98765432000198")).Status);
             Assert.Equal(106, Controller.ConsultarReciboNFe(2, 29, "999999999999999", Apoio.UrlSefaz, Apoio.Subject).Status);
         }
 
