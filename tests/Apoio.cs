@@ -50,10 +50,15 @@ namespace AcessoNFeSignApp.Tests
             string numero = (++UltimaNota).ToString("D9");
             string chave = cUF + "2612" + CNPJ + "55001" + numero + "1" + "00000001" + "0";
             return "<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe Id=\"NFe" + chave + "\" versao=\"3.10\">" +
-                "<ide><cUF>" + cUF + "</cUF><nNF>" + numero.TrimStart('0') + "</nNF><dhEmi>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEmi><tpNF>1</tpNF><tpAmb>2</tpAmb></ide>" +
+                "<ide><cUF>" + cUF + "</cUF><nNF>" + numero.TrimStart('0') + "</nNF><dhEmi>" + Agora() + "</dhEmi><tpNF>1</tpNF><tpAmb>2</tpAmb></ide>" +
                 "<emit><CNPJ>" + CNPJ + "</CNPJ><xNome>EMPRESA TESTE LTDA</xNome></emit>" +
                 "<dest><CNPJ>" + CNPJDestinatario + "</CNPJ><xNome>CLIENTE TESTE</xNome></dest>" +
                 "<total><ICMSTot><vNF>150.00</vNF></ICMSTot></total></infNFe></NFe>";
+        }
+
+        public static string Agora()
+        {
+            return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
         }
 
         public static string NovoCNPJ()

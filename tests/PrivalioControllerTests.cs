@@ -90,18 +90,19 @@ namespace AcessoNFeSignApp.Tests
         public void CancelarNFe_RegistraEDepoisRecusaDuplicidade()
         {
             var chave = Autorizar("98765432000198");
-            var cancelamento = Controller.CancelarNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, chave, 29, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), "1", "1", "Cancelamento por erro de digitacao", Apoio.Subject);
+            Func<PrivalioController.CancelamentoNFe> cancelar = () => Controller.CancelarNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, chave, 29, Apoio.Agora(), "1", "1", "Cancelamento por erro de digitacao", Apoio.Subject);
+            var cancelamento = cancelar();
             Assert.Equal(135, cancelamento.Status);
             Assert.Contains("<tpEvento>110111</tpEvento>", Apoio.Unzip(cancelamento.ConteudoArquivoPedidoCancelamento));
             Assert.Contains("<cStat>135</cStat>", Apoio.Unzip(cancelamento.ConteudoArquivoCancelamento));
 
-            Assert.Equal(573, Controller.CancelarNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, chave, 29, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), "1", "1", "Cancelamento por erro de digitacao", Apoio.Subject).Status);
+            Assert.Equal(573, cancelar().Status);
         }
 
         [Fact]
         public void EnviarCorrecaoNFe_RegistraOEvento()
         {
-            var correcao = Controller.EnviarCorrecaoNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, Autorizar("98765432000198"), "1", 29, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), 1, "Endereco do destinatario corrigido", Apoio.Subject);
+            var correcao = Controller.EnviarCorrecaoNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, Autorizar("98765432000198"), "1", 29, Apoio.Agora(), 1, "Endereco do destinatario corrigido", Apoio.Subject);
             Assert.Equal(128, correcao.StatusLote);
             Assert.Equal(135, correcao.Status);
         }
@@ -112,9 +113,9 @@ namespace AcessoNFeSignApp.Tests
             var chave = Autorizar(Apoio.CNPJ);
             for (int tipo = 0; tipo <= 3; tipo++)
             {
-                Assert.Equal(135, Controller.ManifestarNFe(2, chave, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, tipo, "Operacao nao realizada pelo cliente", Apoio.Subject).Status);
+                Assert.Equal(135, Controller.ManifestarNFe(2, chave, Apoio.Agora(), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, tipo, "Operacao nao realizada pelo cliente", Apoio.Subject).Status);
             }
-            Assert.Equal(217, Controller.ManifestarNFe(2, Apoio.Chave(Apoio.NFe(Apoio.CNPJ)), DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, 0, string.Empty, Apoio.Subject).Status);
+            Assert.Equal(217, Controller.ManifestarNFe(2, Apoio.Chave(Apoio.NFe(Apoio.CNPJ)), Apoio.Agora(), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, 0, string.Empty, Apoio.Subject).Status);
         }
 
         [Fact]
@@ -123,7 +124,7 @@ namespace AcessoNFeSignApp.Tests
             var destinatario = Apoio.NovoCNPJ();
             var chaves = new[] { Autorizar(destinatario), Autorizar(destinatario) };
 
-            var consulta = Controller.ConsultarNFesDestinadas(2, 29, destinatario, "0", Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), Apoio.Subject);
+            var consulta = Controller.ConsultarNFesDestinadas(2, 29, destinatario, "0", Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", Apoio.Agora(), Apoio.Subject);
             Assert.Equal(138, consulta.Status);
             Assert.Equal(2, consulta.TotalProcessadas);
             for (int i = 0; i < 2; i++)
@@ -133,12 +134,12 @@ namespace AcessoNFeSignApp.Tests
                 Assert.Contains("<nfeProc", Apoio.Unzip(consulta.XMLs[i][8]));
             }
 
-            var processos = Controller.ConsultarNFesDestinadas(2, 29, destinatario, consulta.UltimoNSUConsultado.ToString(), Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), Apoio.Subject);
+            var processos = Controller.ConsultarNFesDestinadas(2, 29, destinatario, consulta.UltimoNSUConsultado.ToString(), Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", Apoio.Agora(), Apoio.Subject);
             Assert.Equal(138, processos.Status);
             Assert.Equal(chaves, processos.XMLs.ConvertAll(x => x[0]));
             Assert.All(processos.XMLs, x => Assert.Contains("<protNFe", Apoio.Unzip(x[8])));
 
-            Assert.Equal(137, Controller.ConsultarNFesDestinadas(2, 29, Apoio.NovoCNPJ(), "0", Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), Apoio.Subject).Status);
+            Assert.Equal(137, Controller.ConsultarNFesDestinadas(2, 29, Apoio.NovoCNPJ(), "0", Apoio.UrlSefaz, Apoio.UrlSefaz, "1.00", Apoio.Agora(), Apoio.Subject).Status);
         }
 
         [Fact]
