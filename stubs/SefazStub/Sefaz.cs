@@ -18,6 +18,7 @@ namespace SefazStub
     public class Sefaz
     {
         const string NsNFe = "http://www.portalfiscal.inf.br/nfe";
+        const string AssinaturaInvalida = "<cStat>297</cStat><xMotivo>Rejeicao: Assinatura difere do calculado</xMotivo>";
 
         HttpListener Listener = new HttpListener();
         long UltimoNumero = 0;
@@ -153,9 +154,9 @@ namespace SefazStub
 
                 case "consReciNFe":
                     string lote;
-                    if (Lotes.TryGetValue(Valor(Msg, "nRec"), out lote))
-                        return "<retConsReciNFe" + inicio + "<nRec>" + Valor(Msg, "nRec") + "</nRec><cStat>104</cStat><xMotivo>Lote processado</xMotivo><dhRecbto>" + Agora() + "</dhRecbto>" + lote + "</retConsReciNFe>";
-                    return "<retConsReciNFe" + inicio + "<nRec>" + Valor(Msg, "nRec") + "</nRec><cStat>106</cStat><xMotivo>Lote nao localizado</xMotivo><dhRecbto>" + Agora() + "</dhRecbto></retConsReciNFe>";
+                    bool localizado = Lotes.TryGetValue(Valor(Msg, "nRec"), out lote);
+                    return "<retConsReciNFe" + inicio + "<nRec>" + Valor(Msg, "nRec") + "</nRec>" + (localizado ? "<cStat>104</cStat><xMotivo>Lote processado</xMotivo>" : "<cStat>106</cStat><xMotivo>Lote nao localizado</xMotivo>") +
+                        "<dhRecbto>" + Agora() + "</dhRecbto>" + lote + "</retConsReciNFe>";
 
                 case "inutNFe":
                     bool valida = AssinaturaValida(Msg, "infInut");
@@ -165,7 +166,7 @@ namespace SefazStub
                         campos += "<" + tag + ">" + Valor(Msg, tag) + "</" + tag + ">";
                     }
                     return "<retInutNFe xmlns=\"" + NsNFe + "\" versao=\"" + Msg.GetAttribute("versao") + "\"><infInut><tpAmb>" + Valor(Msg, "tpAmb") + "</tpAmb><verAplic>SEFAZ-TESTE</verAplic>" +
-                        (valida ? "<cStat>102</cStat><xMotivo>Inutilizacao de numero homologado</xMotivo>" : "<cStat>297</cStat><xMotivo>Rejeicao: Assinatura difere do calculado</xMotivo>") +
+                        (valida ? "<cStat>102</cStat><xMotivo>Inutilizacao de numero homologado</xMotivo>" : AssinaturaInvalida) +
                         campos + "<dhRecbto>" + Agora() + "</dhRecbto>" + (valida ? "<nProt>" + Numero() + "</nProt>" : string.Empty) + "</infInut></retInutNFe>";
 
                 case "envEvento":
@@ -189,7 +190,7 @@ namespace SefazStub
             string recebimento = Agora();
             string protocolo = valida ? Numero() : string.Empty;
             string protNFe = "<protNFe versao=\"3.10\"><infProt><tpAmb>" + Valor(NFe, "tpAmb") + "</tpAmb><verAplic>SEFAZ-TESTE</verAplic><chNFe>" + chave + "</chNFe><dhRecbto>" + recebimento + "</dhRecbto>" +
-                (valida ? "<nProt>" + protocolo + "</nProt><cStat>100</cStat><xMotivo>Autorizado o uso da NF-e</xMotivo>" : "<cStat>297</cStat><xMotivo>Rejeicao: Assinatura difere do calculado</xMotivo>") + "</infProt></protNFe>";
+                (valida ? "<nProt>" + protocolo + "</nProt><cStat>100</cStat><xMotivo>Autorizado o uso da NF-e</xMotivo>" : AssinaturaInvalida) + "</infProt></protNFe>";
 
             if (valida)
             {
@@ -212,7 +213,7 @@ namespace SefazStub
             string protocolo = string.Empty;
 
             if (!AssinaturaValida(Evento, "infEvento"))
-                situacao = "<cStat>297</cStat><xMotivo>Rejeicao: Assinatura difere do calculado</xMotivo>";
+                situacao = AssinaturaInvalida;
             else if (!Processos.ContainsKey(chave))
                 situacao = "<cStat>217</cStat><xMotivo>Rejeicao: NF-e nao consta na base de dados da SEFAZ</xMotivo>";
             else if (!Eventos.Add(chave + "|" + tipo + "|" + sequencia))
