@@ -81,7 +81,7 @@ namespace AcessoNFeSignApp.Tests
         [Fact]
         public void InutilizarNumeracaoNFe_Homologa()
         {
-            var inutilizacao = Controller.InutilizarNumeracaoNFe(2, "3.10", Apoio.UrlSefaz, 29, Apoio.CNPJ, 1, 10, 12, "Falha na emissao das notas", Apoio.Subject);
+            var inutilizacao = Controller.InutilizarNumeracaoNFe(2, "3.10", Apoio.UrlSefaz, 29, Apoio.CNPJ, 1, 10, 12, "Falha na emissao das notas & da serie", Apoio.Subject);
             Assert.Equal(102, inutilizacao.Status);
             Assert.Contains("<nNFFin>12</nNFFin>", Apoio.Unzip(inutilizacao.XmlRetorno));
         }
@@ -90,7 +90,7 @@ namespace AcessoNFeSignApp.Tests
         public void CancelarNFe_RegistraEDepoisRecusaDuplicidade()
         {
             var chave = Autorizar("98765432000198");
-            Func<PrivalioController.CancelamentoNFe> cancelar = () => Controller.CancelarNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, chave, 29, Apoio.Agora(), "1", "1", "Cancelamento por erro de digitacao", Apoio.Subject);
+            Func<PrivalioController.CancelamentoNFe> cancelar = () => Controller.CancelarNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, chave, 29, Apoio.Agora(), "1", "1", "Cancelamento por erro de digitacao & valor", Apoio.Subject);
             var cancelamento = cancelar();
             Assert.Equal(135, cancelamento.Status);
             Assert.Contains("<tpEvento>110111</tpEvento>", Apoio.Unzip(cancelamento.ConteudoArquivoPedidoCancelamento));
@@ -102,7 +102,7 @@ namespace AcessoNFeSignApp.Tests
         [Fact]
         public void EnviarCorrecaoNFe_RegistraOEvento()
         {
-            var correcao = Controller.EnviarCorrecaoNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, Autorizar("98765432000198"), "1", 29, Apoio.Agora(), 1, "Endereco do destinatario corrigido", Apoio.Subject);
+            var correcao = Controller.EnviarCorrecaoNFe(2, Apoio.UrlSefaz, "1.00", Apoio.CNPJ, Autorizar("98765432000198"), "1", 29, Apoio.Agora(), 1, "Endereco do destinatario corrigido: Rua A & B", Apoio.Subject);
             Assert.Equal(128, correcao.StatusLote);
             Assert.Equal(135, correcao.Status);
         }
@@ -113,7 +113,7 @@ namespace AcessoNFeSignApp.Tests
             var chave = Autorizar(Apoio.CNPJ);
             for (int tipo = 0; tipo <= 3; tipo++)
             {
-                Assert.Equal(135, Controller.ManifestarNFe(2, chave, Apoio.Agora(), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, tipo, "Operacao nao realizada pelo cliente", Apoio.Subject).Status);
+                Assert.Equal(135, Controller.ManifestarNFe(2, chave, Apoio.Agora(), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, tipo, "Operacao nao realizada pelo cliente & devolvida", Apoio.Subject).Status);
             }
             Assert.Equal(217, Controller.ManifestarNFe(2, Apoio.Chave(Apoio.NFe(Apoio.CNPJ)), Apoio.Agora(), Apoio.CNPJ, "1.00", Apoio.UrlSefaz, 0, string.Empty, Apoio.Subject).Status);
         }

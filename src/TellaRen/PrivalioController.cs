@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -277,7 +279,7 @@ namespace TellaRen
                 {
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 						
                     if (cUF == 29)
@@ -406,7 +408,7 @@ namespace TellaRen
 						
 						ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 						{
-							return true;
+							return sslerror == SslPolicyErrors.None;
 						};
 						
 						var Ws = new ErpConsumoRFB.NFeDistribuicaoDFe();
@@ -620,7 +622,7 @@ namespace TellaRen
 
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 					
 					var Ws = new ErpConsumoRFB.NFeDistribuicaoDFe();
@@ -736,7 +738,7 @@ namespace TellaRen
 
 					if (TipoManifesto == 210240)
 					{
-						XML += "<xJust>" + Justificativa + "</xJust>";
+						XML += "<xJust>" + SecurityElement.Escape(Justificativa) + "</xJust>";
 					}
 
 					XML += "</detEvento>";
@@ -756,7 +758,7 @@ namespace TellaRen
 					
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 
 					var cabec = new ErpConsumoRFB.RecepcaoEvento.nfeCabecMsg();
@@ -842,7 +844,7 @@ namespace TellaRen
 					XML += "<detEvento versao=\"" + Versao + "\">";
 					XML += "<descEvento>Cancelamento</descEvento>";
 					XML += "<nProt>" + Protocolo + "</nProt>";
-					XML += "<xJust>" + Justificativa + "</xJust>";
+					XML += "<xJust>" + SecurityElement.Escape(Justificativa) + "</xJust>";
 					XML += "</detEvento>";
 					XML += "</infEvento>";
 					XML += "</evento>";
@@ -860,7 +862,7 @@ namespace TellaRen
 
 						ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 						{
-							return true;
+							return sslerror == SslPolicyErrors.None;
 						};
 
 						var cabec = new ErpConsumoRFB.RecepcaoEvento.nfeCabecMsg();
@@ -956,7 +958,7 @@ namespace TellaRen
 					Evento += "<verEvento>" + Versao + "</verEvento>";
 					Evento += "<detEvento versao=\"" + Versao + "\">";
 					Evento += "<descEvento>Carta de Correcao</descEvento>";
-					Evento += "<xCorrecao>" + Correcao + "</xCorrecao>";
+					Evento += "<xCorrecao>" + SecurityElement.Escape(Correcao) + "</xCorrecao>";
 					Evento += "<xCondUso>A Carta de Correcao e disciplinada pelo paragrafo 1o-A do art. 7o do Convenio S/N, de 15 de dezembro de 1970 e pode ser utilizada para regularizacao de erro ocorrido na emissao de documento fiscal, desde que o erro nao esteja relacionado com: I - as variaveis que determinam o valor do imposto tais como: base de calculo, aliquota, diferenca de preco, quantidade, valor da operacao ou da prestacao; II - a correcao de dados cadastrais que implique mudanca do remetente ou do destinatario; III - a data de emissao ou de saida.</xCondUso>";
 					Evento += "</detEvento>";
 					Evento += "</infEvento>";
@@ -972,7 +974,7 @@ namespace TellaRen
 						
 						ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 						{
-							return true;
+							return sslerror == SslPolicyErrors.None;
 						};
 
 						var cabec = new ErpConsumoRFB.RecepcaoEvento.nfeCabecMsg();
@@ -1096,7 +1098,7 @@ namespace TellaRen
 					
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 
 					switch(retorno.UF)
@@ -1199,7 +1201,7 @@ namespace TellaRen
 					
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 
 					switch(cUF)
@@ -1309,7 +1311,7 @@ namespace TellaRen
 					XML += "<serie>" + Serie.ToString() + "</serie>";
 					XML += "<nNFIni>" + FaixaInicial.ToString() + "</nNFIni>";
 					XML += "<nNFFin>" + FaixaFinal.ToString() + "</nNFFin>";
-					XML += "<xJust>" + Motivo + "</xJust>";
+					XML += "<xJust>" + SecurityElement.Escape(Motivo) + "</xJust>";
 					XML += "</infInut>";
 					XML += "</inutNFe>";
 
@@ -1324,7 +1326,7 @@ namespace TellaRen
 
 						ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 						{
-							return true;
+							return sslerror == SslPolicyErrors.None;
 						};
 						
 						var cabec = new ErpConsumoRFB.NfeInutilizacao2.nfeCabecMsg();
@@ -1400,7 +1402,7 @@ namespace TellaRen
 					{
                         ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
                         {
-                            return true;
+                            return sslerror == SslPolicyErrors.None;
                         };
 
                         var doc = new XmlDocument();
@@ -1558,7 +1560,7 @@ namespace TellaRen
 					
 					ServicePointManager.ServerCertificateValidationCallback = (se, cert, chain, sslerror) =>
 					{
-						return true;
+						return sslerror == SslPolicyErrors.None;
 					};
 					
 					var cabec = new ErpConsumoRFB.RecepcaoEvento.nfeCabecMsg();
