@@ -26,7 +26,7 @@ namespace SelnoRix
         {
             using (Mutex mutex = new Mutex(false, "Global\\" + appGuid))
             {
-                if (!mutex.WaitOne(0, false))
+                if (!mutex.WaitOne(TimeSpan.FromSeconds(5), false))
                 {
                     MessageBox.Show("Acesso NF-e Sign App já está sendo executado.", "Acesso NF-e Sign App", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                     return;
@@ -51,11 +51,13 @@ namespace SelnoRix
                             MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                         sExpection.SendStackTrace(ex);
                         Application.Exit();
+                        return;
                     }
 
                     ApplicationContext Context = new SelnoRixContext();
                     Application.Run(Context);
                 }
+                mutex.ReleaseMutex();
 
                 
             }
