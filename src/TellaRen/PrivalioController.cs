@@ -58,7 +58,7 @@ namespace TellaRen
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection collection = store.Certificates;
 
                 if (collection.Count > 0)
                 {
@@ -91,7 +91,7 @@ namespace TellaRen
                                     X509ExtensionEnumerator iext = x509.Extensions.GetEnumerator();
                                     while (iext.MoveNext())
                                     {
-                                        X509Extension xExt = ((X509Extension)iext.Current);
+                                        X509Extension xExt = iext.Current;
                                         string m = xExt.Format(true);
                                         var strLines = m.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                                         for (int lineIndex = 0; lineIndex < strLines.Length; lineIndex++)
@@ -154,7 +154,7 @@ namespace TellaRen
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection collection = store.Certificates;
 
                 if (collection.Count > 0)
                 {
@@ -187,7 +187,7 @@ namespace TellaRen
                                     X509ExtensionEnumerator iext = x509.Extensions.GetEnumerator();
                                     while (iext.MoveNext())
                                     {
-                                        X509Extension xExt = ((X509Extension)iext.Current);
+                                        X509Extension xExt = iext.Current;
                                         string m = xExt.Format(true);
                                         var strLines = m.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                                         for (int lineIndex = 0; lineIndex < strLines.Length; lineIndex++)
@@ -263,7 +263,7 @@ namespace TellaRen
 
                 X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection collection = store.Certificates;
 
 
                 if (collection.Count > 0)
@@ -678,7 +678,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -818,7 +818,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -929,7 +929,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -1072,7 +1072,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -1175,7 +1175,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -1284,7 +1284,7 @@ namespace TellaRen
 				var x509 = default(X509Certificate2);
 				var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.OpenExistingOnly);
-				var collection = (X509Certificate2Collection)store.Certificates;
+				var collection = store.Certificates;
 				
 				if (collection.Count > 0)
 				{
@@ -1387,7 +1387,7 @@ namespace TellaRen
 					var x509 = default(X509Certificate2);
 					var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 					store.Open(OpenFlags.OpenExistingOnly);
-					var collection = (X509Certificate2Collection)store.Certificates;
+					var collection = store.Certificates;
 
 					if (collection.Count > 0)
 					{
