@@ -293,7 +293,7 @@ namespace TellaRen
                         Ws.nfeCabecMsgValue = cabec;
                         Ws.ClientCertificates.Add(x509);
 
-                        XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF(XMLconsStatServ).OuterXml.ToString());
+                        XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF(XMLconsStatServ).OuterXml);
                     }
                     else if (cUF == 41)
                     {
@@ -305,7 +305,7 @@ namespace TellaRen
                         Ws.nfeCabecMsgValue = cabec;
                         Ws.ClientCertificates.Add(x509);
 
-                        XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF(XMLconsStatServ).OuterXml.ToString());
+                        XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF(XMLconsStatServ).OuterXml);
                     }
                     else
                     {
@@ -319,7 +319,7 @@ namespace TellaRen
 						Ws.ClientCertificates.Add(x509);
 						Ws.Timeout = 60000;
 
-						XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF2(XMLconsStatServ).OuterXml.ToString());
+						XMLconsStatServ.LoadXml(Ws.nfeStatusServicoNF2(XMLconsStatServ).OuterXml);
                     }
 					
 					retorno.cStat = Convert.ToInt32(XMLconsStatServ.GetElementsByTagName("retConsStatServ")[0]["cStat"].InnerText);
@@ -415,7 +415,7 @@ namespace TellaRen
 						Ws.Url = UrlServico;
 						Ws.ClientCertificates.Add(x509);
 
-                        XMLdistDFeInt.LoadXml(Ws.nfeDistDFeInteresse(XMLdistDFeInt).OuterXml.ToString());
+                        XMLdistDFeInt.LoadXml(Ws.nfeDistDFeInteresse(XMLdistDFeInt).OuterXml);
 						if (XMLdistDFeInt.GetElementsByTagName("retDistDFeInt").Count > 0)
 						{
 							if (XMLdistDFeInt.GetElementsByTagName("retDistDFeInt")[0]["cStat"] != null)
@@ -434,7 +434,7 @@ namespace TellaRen
 										string[] vNFe = new string[9] { "", "", "", "", "", "", "", "", "" };
 										int iPosVetor = 0;
 
-										switch (XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["schema"].Value.ToString())
+										switch (XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["schema"].Value)
 										{
 											case "procNFe_v3.10.xsd":
 												var CNPJDest = string.Empty;
@@ -480,7 +480,7 @@ namespace TellaRen
 															vNFe[3] = XMLNFe.GetElementsByTagName("infProt")[0]["dhRecbto"].InnerText;
 															vNFe[4] = XMLNFe.GetElementsByTagName("ICMSTot")[0]["vNF"].InnerText;
 															vNFe[5] = XMLNFe.GetElementsByTagName("infProt")[0]["nProt"].InnerText;
-															vNFe[6] = XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["NSU"].Value.ToString();
+															vNFe[6] = XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["NSU"].Value;
 															vNFe[7] = iStatus.ToString();
 															vNFe[8] = XMLdistDFeInt.GetElementsByTagName("docZip")[i].InnerText;
 															retorno.XMLs.Add(vNFe);
@@ -515,7 +515,7 @@ namespace TellaRen
 															vNFe[3] = XMLNFe.GetElementsByTagName("resNFe")[0]["dhRecbto"].InnerText;
 															vNFe[4] = XMLNFe.GetElementsByTagName("resNFe")[0]["vNF"].InnerText;
 															vNFe[5] = XMLNFe.GetElementsByTagName("resNFe")[0]["nProt"].InnerText;
-															vNFe[6] = XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["NSU"].Value.ToString();
+															vNFe[6] = XMLdistDFeInt.GetElementsByTagName("docZip")[i].Attributes["NSU"].Value;
 															vNFe[7] = iStatus.ToString();
 															vNFe[8] = string.Empty;
 															retorno.XMLs.Add(vNFe);
@@ -634,7 +634,7 @@ namespace TellaRen
 					
 					Ws.ClientCertificates.Add(x509);
 					
-					XMLdistDFeInt.LoadXml(Ws.nfeDistDFeInteresse(XMLdistDFeInt).OuterXml.ToString());
+					XMLdistDFeInt.LoadXml(Ws.nfeDistDFeInteresse(XMLdistDFeInt).OuterXml);
 
 					if (XMLdistDFeInt.GetElementsByTagName("retDistDFeInt")[0]["cStat"] != null)
 					{
@@ -770,7 +770,7 @@ namespace TellaRen
 					Ws.Url = UrlManifesto;
 					Ws.ClientCertificates.Add(x509);
 					
-					XMLNFe.LoadXml(Ws.nfeRecepcaoEvento(XMLNFe).OuterXml.ToString());
+					XMLNFe.LoadXml(Ws.nfeRecepcaoEvento(XMLNFe).OuterXml);
 					retorno.Status = Convert.ToInt32(XMLNFe.GetElementsByTagName("infEvento")[0]["cStat"].InnerText);
 					
 					try
@@ -874,7 +874,7 @@ namespace TellaRen
 						Ws.nfeCabecMsgValue = cabec;
 						Ws.ClientCertificates.Add(x509);
 
-						XML = "<lote>" + Ws.nfeRecepcaoEvento(XMLCancelamento).OuterXml.ToString() + "</lote>";
+						XML = "<lote>" + Ws.nfeRecepcaoEvento(XMLCancelamento).OuterXml + "</lote>";
 						XMLCancelamento.LoadXml(XML);
 
 						retorno.ConteudoArquivoCancelamento = ZipXmlNFe(XMLCancelamento);
@@ -986,7 +986,7 @@ namespace TellaRen
 						Ws.Url = UrlServico;
 						Ws.ClientCertificates.Add(x509);
 						
-                        XML = "<lote>" + Ws.nfeRecepcaoEvento(XMLCorrecao).OuterXml.ToString() + "</lote>";
+                        XML = "<lote>" + Ws.nfeRecepcaoEvento(XMLCorrecao).OuterXml + "</lote>";
 						XMLCorrecao.LoadXml(XML);
 						
                         retorno.ConteudoArquivoEvento = ZipXmlNFe(XMLCorrecao);
@@ -1112,7 +1112,7 @@ namespace TellaRen
 							Ws.Url = URL;
 							Ws.nfeCabecMsgValue = cabec;
 							Ws.ClientCertificates.Add(x509);
-							XMLNFe.LoadXml(Ws.nfeAutorizacaoLote(XMLNFe).OuterXml.ToString());
+							XMLNFe.LoadXml(Ws.nfeAutorizacaoLote(XMLNFe).OuterXml);
 							break;
 						default:
 							var cabecamento = new ErpConsumoRFB.NfeAutorizacao.nfeCabecMsg();
@@ -1123,7 +1123,7 @@ namespace TellaRen
 							webserv.ClientCertificates.Add(x509);
 							webserv.Url = URL;
 							webserv.nfeCabecMsgValue = cabecamento;
-							XMLNFe.LoadXml(webserv.nfeAutorizacaoLote(XMLNFe).OuterXml.ToString());
+							XMLNFe.LoadXml(webserv.nfeAutorizacaoLote(XMLNFe).OuterXml);
 							break;
 					}
 					
@@ -1215,7 +1215,7 @@ namespace TellaRen
 							Ws.Url = URL;
 							Ws.nfeCabecMsgValue = cabec;
 							Ws.ClientCertificates.Add(x509);
-							XMLNFe.LoadXml(Ws.nfeRetAutorizacao(XMLNFe).OuterXml.ToString());
+							XMLNFe.LoadXml(Ws.nfeRetAutorizacao(XMLNFe).OuterXml);
 							break;
 						default:
 							var cabecamento = new ErpConsumoRFB.NfeRetAutorizacao.nfeCabecMsg();
@@ -1226,7 +1226,7 @@ namespace TellaRen
 							webserv.Url = URL;
 							webserv.nfeCabecMsgValue = cabecamento;
 							webserv.ClientCertificates.Add(x509);
-							XMLNFe.LoadXml(webserv.nfeRetAutorizacaoLote(XMLNFe).OuterXml.ToString());
+							XMLNFe.LoadXml(webserv.nfeRetAutorizacaoLote(XMLNFe).OuterXml);
 							break;
 					}
 					
@@ -1337,7 +1337,7 @@ namespace TellaRen
 						Ws.nfeCabecMsgValue = cabec;
 						Ws.Url = URL;
 						Ws.ClientCertificates.Add(x509);
-						XML = Ws.nfeInutilizacaoNF2(XMLNFe).OuterXml.ToString();
+						XML = Ws.nfeInutilizacaoNF2(XMLNFe).OuterXml;
 
 						XMLNFe.LoadXml(XML);
 						retorno.XmlRetorno = ZipXmlNFe(XMLNFe);
@@ -1572,7 +1572,7 @@ namespace TellaRen
 					Ws.Url = UrlManifesto;
 					Ws.ClientCertificates.Add(Certificado);
 
-					document.LoadXml(Ws.nfeRecepcaoEvento(document).OuterXml.ToString());
+					document.LoadXml(Ws.nfeRecepcaoEvento(document).OuterXml);
 					Status = Convert.ToInt32(document.GetElementsByTagName("infEvento")[0]["cStat"].InnerText);
 				}
 			}
