@@ -104,7 +104,7 @@ namespace SelnoRix
                 {
                     NameValueCollection loValues = new NameValueCollection();
                     loValues.Add("stack", this.ZipStackTrace(sb.ToString()));
-                    var loResult = webMessage.UploadValues(System.Configuration.ConfigurationManager.AppSettings["UrlSuporte"], "POST", loValues);
+                    webMessage.UploadValues(System.Configuration.ConfigurationManager.AppSettings["UrlSuporte"], "POST", loValues);
                     Ret = true;
                 }
             }

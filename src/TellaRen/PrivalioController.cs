@@ -1085,8 +1085,7 @@ namespace TellaRen
 				
 				if (x509 != null)
 				{
-					var XMLNFe = new XmlDocument();
-					XMLNFe = UnzipXmlNFe(XML);
+					var XMLNFe = UnzipXmlNFe(XML);
 					
 					retorno.UF= int.Parse(XMLNFe.GetElementsByTagName("ide")[0]["cUF"].InnerText);
 					retorno.Numero = int.Parse(XMLNFe.GetElementsByTagName("ide")[0]["nNF"].InnerText);
@@ -1408,10 +1407,9 @@ namespace TellaRen
                         var doc = new XmlDocument();
 						doc.LoadXml(XML);
 
-						var key = new RSACryptoServiceProvider();
 						var keyInfo = new KeyInfo();
 
-						key = (RSACryptoServiceProvider)x509.PrivateKey;
+						var key = (RSACryptoServiceProvider)x509.PrivateKey;
 						keyInfo.AddClause(new KeyInfoX509Data(x509));
 
 						var signedXml = new SignedXml(doc);
@@ -1524,10 +1522,9 @@ namespace TellaRen
 					var document = new XmlDocument();
 					document.LoadXml(XML);
 
-					var key = new RSACryptoServiceProvider();
 					var keyInfo = new KeyInfo();
 
-					key = (RSACryptoServiceProvider)Certificado.PrivateKey;
+					var key = (RSACryptoServiceProvider)Certificado.PrivateKey;
 					keyInfo.AddClause(new KeyInfoX509Data(Certificado));
 
 					var signedXml = new SignedXml(document);
