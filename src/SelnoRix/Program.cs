@@ -32,7 +32,7 @@ namespace SelnoRix
                     return;
                 }
 
-                SendException sExpection = new SendException();
+                SendException sException = new SendException();
 
                 var hostConfigurar = new HttpSelfHostConfiguration("http://localhost:9999/API/");
                 hostConfigurar.HostNameComparisonMode = HostNameComparisonMode.Exact;
@@ -49,7 +49,7 @@ namespace SelnoRix
                     {
                         MessageBox.Show("Ocorreu um erro desconhecido ao inicializar o serviço." + Environment.NewLine + Environment.NewLine + "Reinicie o computar e, caso o problema persista, entre em contato com o suporte.", "Acesso NF-e Sign App", 
                             MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
-                        sExpection.SendStackTrace(ex);
+                        sException.SendStackTrace(ex);
                         Application.Exit();
                         return;
                     }

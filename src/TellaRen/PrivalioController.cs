@@ -74,8 +74,8 @@ namespace TellaRen
                                 bool hasCSP = true;
                                 try
                                 {
-                                    var BOGUS = x509.PrivateKey.KeyExchangeAlgorithm;
-                                    if (BOGUS.Length > 0)
+                                    var algoritmo = x509.PrivateKey.KeyExchangeAlgorithm;
+                                    if (algoritmo.Length > 0)
                                     {
                                         hasCSP = true;
                                     }
@@ -170,8 +170,8 @@ namespace TellaRen
                                 bool hasCSP = true;
                                 try
                                 {
-                                    var BOGUS = x509.PrivateKey.KeyExchangeAlgorithm;
-                                    if (BOGUS.Length > 0)
+                                    var algoritmo = x509.PrivateKey.KeyExchangeAlgorithm;
+                                    if (algoritmo.Length > 0)
                                     {
                                         hasCSP = true;
                                     }
